@@ -64,6 +64,14 @@ namespace AlbeRo.Viper.LxEvents.Tests
             Assert.Equal(LumenXEventTypes.OverCurrent, Take(faults).EventType);
             AssertNoneArrives(erase);
 
+            _client.ConnectToLxEvents("joins", _programmerIp, e => _client.ConnectToLxEvents("erase", _programmerIp, erase.Add, LumenXEventTypes.EraseStartEvent), LumenXEventTypes.OverCurrent);
+            Send(LumenXEventTypes.OverCurrent);
+            Send(LumenXEventTypes.EraseStartEvent);
+            Assert.Equal(LumenXEventTypes.OverCurrent, Take(faults).EventType);
+            Assert.Equal(LumenXEventTypes.EraseStartEvent, Take(erase).EventType);
+            _client.DisconnectFromLxEvents("joins");
+            _client.DisconnectFromLxEvents("erase");
+
             Assert.Contains("has unsubscribed", Log(() => _client.DisconnectFromLxEvents("faults")));
             Send(LumenXEventTypes.OverCurrent);
             AssertNoneArrives(faults);

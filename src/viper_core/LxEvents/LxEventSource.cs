@@ -64,9 +64,9 @@ namespace AlbeRo.Viper.LxEvents
 
             var serviceDebugBehavior = _serviceHost.Description.Behaviors.Find<ServiceDebugBehavior>();
             if (serviceDebugBehavior == null)
-                _serviceHost.Description.Behaviors.Add(new ServiceDebugBehavior() { IncludeExceptionDetailInFaults = true });
+                _serviceHost.Description.Behaviors.Add(new ServiceDebugBehavior() { IncludeExceptionDetailInFaults = false });
             else
-                serviceDebugBehavior.IncludeExceptionDetailInFaults = true;
+                serviceDebugBehavior.IncludeExceptionDetailInFaults = false;
 
             var serviceThrottlingBehavior = _serviceHost.Description.Behaviors.Find<ServiceThrottlingBehavior>();
             if (serviceThrottlingBehavior == null)

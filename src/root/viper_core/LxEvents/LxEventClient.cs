@@ -43,7 +43,7 @@ namespace AlbeRo.Viper.LxEvents
 
         private struct ChannelInfo
         {
-            public Dictionary<string, SubscriberInfo> Subscribers;
+            public ConcurrentDictionary<string, SubscriberInfo> Subscribers;
             public ILumenXEventSource EventSource;
         }
         private ConcurrentDictionary<string, ChannelInfo> _channels = new ConcurrentDictionary<string, ChannelInfo>();
@@ -66,9 +66,9 @@ namespace AlbeRo.Viper.LxEvents
 
             var serviceDebugBehavior = _serviceHost.Description.Behaviors.Find<ServiceDebugBehavior>();
             if (serviceDebugBehavior == null)
-                _serviceHost.Description.Behaviors.Add(new ServiceDebugBehavior { IncludeExceptionDetailInFaults = true });
+                _serviceHost.Description.Behaviors.Add(new ServiceDebugBehavior { IncludeExceptionDetailInFaults = false });
             else
-                serviceDebugBehavior.IncludeExceptionDetailInFaults = true;
+                serviceDebugBehavior.IncludeExceptionDetailInFaults = false;
 
             var serviceThrottlingBehavior = _serviceHost.Description.Behaviors.Find<ServiceThrottlingBehavior>();
             if (serviceThrottlingBehavior == null)
@@ -118,7 +118,7 @@ namespace AlbeRo.Viper.LxEvents
                         {
                             OnReceiveEvent = onReceiveEvent,
                             AcceptedEvents = acceptedEvents
-                        }; channelInfo.Subscribers.Add(subscriberId, subscriberInfo);
+                        }; channelInfo.Subscribers.TryAdd(subscriberId, subscriberInfo);
                 }
                 else
                     _logger.Warn("LxEvent client " + subscriberId + " was already subscribed to LxEvents source at " + programmerIp + ".");
@@ -139,7 +139,7 @@ namespace AlbeRo.Viper.LxEvents
 
                 channelInfo = new ChannelInfo()
                 {
-                    Subscribers = new Dictionary<string, SubscriberInfo>()
+                    Subscribers = new ConcurrentDictionary<string, SubscriberInfo>()
                 };
 
                 SubscriberInfo subscriberInfo = new SubscriberInfo()
@@ -148,7 +148,7 @@ namespace AlbeRo.Viper.LxEvents
                     AcceptedEvents = acceptedEvents
                 };
 
-                channelInfo.Subscribers.Add(subscriberId, subscriberInfo);
+                channelInfo.Subscribers.TryAdd(subscriberId, subscriberInfo);
                 channelInfo.EventSource = eventSource;
                 _channels[programmerIp] = channelInfo;
 
@@ -198,7 +198,7 @@ namespace AlbeRo.Viper.LxEvents
             if (channelInfo.Subscribers.Keys.Contains(subscriberId))
             {
                 _logger.Info("Unsubscribing LxEvent client " + subscriberId + " from LxEvents source at " + programmerIp + ".");
-                channelInfo.Subscribers.Remove(subscriberId);
+                channelInfo.Subscribers.TryRemove(subscriberId, out _);
                 if (channelInfo.Subscribers.Count == 0)
                 {
                     // Shutdown connection
