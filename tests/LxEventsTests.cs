@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using AlbeRo.Viper.Utils;
+using NLog;
+using NLog.Config;
+using NLog.Targets;
 using Xunit;
 
 namespace AlbeRo.Viper.LxEvents.Tests
@@ -13,9 +15,15 @@ namespace AlbeRo.Viper.LxEvents.Tests
     /// </summary>
     public class LxEventsTests
     {
+        private static readonly MemoryTarget _log = new MemoryTarget { Layout = "${message}" };
         private readonly LumenXEventSource _source = LumenXEventSource.GetEventSource();
         private readonly LumenXEventClient _client = LumenXEventClient.GetEventSource("8100");
         private readonly string _programmerIp = MiscTools.LocalIPAddress();
+
+        static LxEventsTests()
+        {
+            SimpleConfigurator.ConfigureForTargetLogging(_log, LogLevel.Debug);
+        }
 
         [Fact]
         public void SubscriberGetsEventsOfItsTypeInSequence()
@@ -135,22 +143,13 @@ namespace AlbeRo.Viper.LxEvents.Tests
         }
 
         /// <summary>
-        ///  Returns what the loggers write to standard error while action runs.
+        ///  Returns what the loggers write while action runs.
         /// </summary>
         private static string Log(Action action)
         {
-            var standardError = Console.Error;
-            var log = new StringWriter();
-            Console.SetError(log);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Console.SetError(standardError);
-            }
-            return log.ToString();
+            _log.Logs.Clear();
+            action();
+            return string.Join("\n", _log.Logs);
         }
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Description;
-using AlbeRo.Logger;
+using NLog;
 using AlbeRo.Viper.Utils;
 
 namespace AlbeRo.Viper.LxEvents
@@ -12,7 +12,7 @@ namespace AlbeRo.Viper.LxEvents
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     public class LumenXEventClient : ILumenXEvents
     {
-        private readonly static FENBENOLogger _logger = FENBENOLogManager.GetCurrentClassLogger();
+        private readonly static Logger _logger = LogManager.GetCurrentClassLogger();
         private static readonly object _lockObject = new object();
         private ServiceHost _serviceHost = null;
 

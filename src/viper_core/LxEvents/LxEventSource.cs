@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Description;
-using AlbeRo.Logger;
+using NLog;
 using AlbeRo.Viper.Utils;
 
 namespace AlbeRo.Viper.LxEvents
@@ -15,8 +15,8 @@ namespace AlbeRo.Viper.LxEvents
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     public class LumenXEventSource : ILumenXEventSource
     {
-        //!< Provides AlbeRo Logger implementation for this class.
-        private static readonly FENBENOLogger _logger = FENBENOLogManager.GetCurrentClassLogger();
+        //!< Provides NLog Logger implementation for this class.
+        private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
         private static readonly object _lockObject = new object();
         private static readonly string hostname = "localhost";
         private static readonly int port = 8099;
