@@ -69,7 +69,7 @@ namespace AlbeRo.Viper.LxEvents
         /// </summary>
         private static IEnumerable<Type> GetKnownTypes()
         {
-            List<Type> list = new List<System.Type>();
+            List<Type> list = new List<Type>();
             foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
                 list.AddRange(GetLoadableTypes(a).Where(type => type.IsSubclassOf(typeof(LumenXEvent))));
 

@@ -118,7 +118,8 @@ namespace AlbeRo.Viper.LxEvents
                         {
                             OnReceiveEvent = onReceiveEvent,
                             AcceptedEvents = acceptedEvents
-                        }; channelInfo.Subscribers.TryAdd(subscriberId, subscriberInfo);
+                        };
+                    channelInfo.Subscribers.TryAdd(subscriberId, subscriberInfo);
                 }
                 else
                     _logger.Warn("LxEvent client " + subscriberId + " was already subscribed to LxEvents source at " + programmerIp + ".");

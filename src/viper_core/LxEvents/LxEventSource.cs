@@ -60,17 +60,17 @@ namespace AlbeRo.Viper.LxEvents
         /// </summary>
         private LumenXEventSource()
         {
-            var _serviceHost = new ServiceHost(this, new Uri($"http://{hostname}:{port}/"));
+            var serviceHost = new ServiceHost(this, new Uri($"http://{hostname}:{port}/"));
 
-            var serviceDebugBehavior = _serviceHost.Description.Behaviors.Find<ServiceDebugBehavior>();
+            var serviceDebugBehavior = serviceHost.Description.Behaviors.Find<ServiceDebugBehavior>();
             if (serviceDebugBehavior == null)
-                _serviceHost.Description.Behaviors.Add(new ServiceDebugBehavior() { IncludeExceptionDetailInFaults = false });
+                serviceHost.Description.Behaviors.Add(new ServiceDebugBehavior() { IncludeExceptionDetailInFaults = false });
             else
                 serviceDebugBehavior.IncludeExceptionDetailInFaults = false;
 
-            var serviceThrottlingBehavior = _serviceHost.Description.Behaviors.Find<ServiceThrottlingBehavior>();
+            var serviceThrottlingBehavior = serviceHost.Description.Behaviors.Find<ServiceThrottlingBehavior>();
             if (serviceThrottlingBehavior == null)
-                _serviceHost.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentCalls = 100, MaxConcurrentInstances = 100, MaxConcurrentSessions = 100 });
+                serviceHost.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentCalls = 100, MaxConcurrentInstances = 100, MaxConcurrentSessions = 100 });
             else
             {
                 serviceThrottlingBehavior.MaxConcurrentCalls = 100;
@@ -85,13 +85,13 @@ namespace AlbeRo.Viper.LxEvents
                 binding.MaxReceivedMessageSize = 16777216;
                 binding.ReaderQuotas.MaxArrayLength = 16777216;
 
-                _serviceHost.AddServiceEndpoint(typeof(ILumenXEventSource), binding, endpoint);
-                _serviceHost.Open();
+                serviceHost.AddServiceEndpoint(typeof(ILumenXEventSource), binding, endpoint);
+                serviceHost.Open();
             }
             catch (Exception e)
             {
                 _logger.ErrorException($"Error in adding service endpoint at http://{hostname}:{port}/{endpoint}", e);
-                _serviceHost.Abort();
+                serviceHost.Abort();
                 throw;
             }
 
